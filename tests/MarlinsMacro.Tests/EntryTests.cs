@@ -31,6 +31,7 @@ namespace IXVEVO.Valvara.Background.MarlinsMacro.Tests
         public void Dispose()
         {
             Console.SetOut(_console);
+            Registry.CurrentUser.DeleteSubKeyTree(RegKeyboardMacro, false);
         }
 
         // Assigns a macro to a key; with no data the macro itself is missing.

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
-using IXVEVO.Valvara.Core.Common.Extensions;
 
 namespace IXVEVO.Valvara.Core.Common.PipeUtility
 {
@@ -27,23 +26,16 @@ namespace IXVEVO.Valvara.Core.Common.PipeUtility
         {
             while (true)
             {
-                try
+                using (var vPipe = new NamedPipeServerStream(_pipeName, PipeDirection.In,
+                    NamedPipeServerStream.MaxAllowedServerInstances))
+                using (var vReader = new StreamReader(vPipe))
                 {
-                    using (var vPipe = new NamedPipeServerStream(_pipeName, PipeDirection.In,
-                        NamedPipeServerStream.MaxAllowedServerInstances))
-                    using (var vReader = new StreamReader(vPipe))
+                    vPipe.WaitForConnection();
+                    string vLine;
+                    while ((vLine = vReader.ReadLine()) != null)
                     {
-                        vPipe.WaitForConnection();
-                        string vLine;
-                        while ((vLine = vReader.ReadLine()) != null)
-                        {
-                            _receiveAct(vLine);
-                        }
+                        _receiveAct(vLine);
                     }
-                }
-                catch (Exception vEx)
-                {
-                    this.LogError($"PipeServer {_pipeName} {vEx.Message}");
                 }
             }
         }
