@@ -8,8 +8,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using Executor = System.Threading.Tasks.Task;
-
 using Hp.Bridge.Client.SDKs.WMISDK;
 using Hp.Bridge.Client.SDKs.WindowsRegistrySDK.JsonObjects;
 using EnumWin32RegistryValueDataTypes = Hp.Bridge.Client.SDKs.WindowsRegistrySDK.Enums.RegistryValueDataTypes;
@@ -341,7 +339,7 @@ namespace IXVEVO.Valvara.Background.MarlinsMacro.WorkItems
             byte[] inData,
             int outDataLength)
         {
-            return Executor.Run(async () =>
+            return Task.Run(async () =>
             {
                 try
                 {
