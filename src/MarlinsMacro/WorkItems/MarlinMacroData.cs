@@ -458,24 +458,24 @@ namespace IXVEVO.Valvara.Background.MarlinsMacro.WorkItems
 
                 var vMarlinValues = (Dictionary<string, RegistryValueResult>) vResult.procRegData;
 
-                var vUselessValues = GetRegistryValuesToObject(vMarlinValues[RegKeyDelayOption]);
-                if (vUselessValues == null)
+                var vRegValue = GetRegistryValuesToObject(vMarlinValues[RegKeyDelayOption]);
+                if (vRegValue == null)
                 {
                     vMarLinsBuffer[vBufferIndex] = MarlinsEmptyByte;
                     vBufferIndex++;
                     continue;
                 }
 
-                if ((DelayOptions) vUselessValues == DelayOptions.CustomDelay)
+                if ((DelayOptions) vRegValue == DelayOptions.CustomDelay)
                 {
-                    vUselessValues = GetRegistryValuesToObject(vMarlinValues[RegKeyCustomData]);
+                    vRegValue = GetRegistryValuesToObject(vMarlinValues[RegKeyCustomData]);
                 }
                 else
                 {
-                    vUselessValues = GetRegistryValuesToObject(vMarlinValues[RegKeyData]);
+                    vRegValue = GetRegistryValuesToObject(vMarlinValues[RegKeyData]);
                 }
 
-                if (vUselessValues == null)
+                if (vRegValue == null)
                 {
                     vMarLinsBuffer[vBufferIndex] = MarlinsEmptyByte;
                     vBufferIndex++;
@@ -483,7 +483,7 @@ namespace IXVEVO.Valvara.Background.MarlinsMacro.WorkItems
                 }
 
                 // 将byte[]解析为byte[]
-                vMarLinData = (byte[]) vUselessValues;
+                vMarLinData = (byte[]) vRegValue;
 
                 vEntryLength = vMarLinData.Count();
 
