@@ -148,7 +148,7 @@ namespace IXVEVO.Valvara.Background.MarlinsMacro.WorkItems
             switch (inVal.DataType)
             {
                 case EnumWin32RegistryValueDataTypes.DWord:
-                    vObject = (int) Convert.ChangeType(inVal.DataValue, typeof(int));
+                    vObject = Convert.ChangeType(inVal.DataValue, typeof(int));
                     break;
 
                 case EnumWin32RegistryValueDataTypes.Binary:
@@ -156,7 +156,7 @@ namespace IXVEVO.Valvara.Background.MarlinsMacro.WorkItems
                     break;
 
                 case EnumWin32RegistryValueDataTypes.String:
-                    vObject = (string) Convert.ChangeType(inVal.DataValue, typeof(string));
+                    vObject = Convert.ChangeType(inVal.DataValue, typeof(string));
                     break;
             }
 
