@@ -357,21 +357,19 @@ namespace IXVEVO.Valvara.Background.MarlinsMacro.WorkItems
 
         public Boolean Initialize()
         {
-            Boolean vRet = false;
-
             // Check First. 不存在就添加
             var vRegKey = Registry.CurrentUser.OpenSubKey(RegMarlinMacros);
             if (vRegKey == null)
             {
                 if (!ProcRegistryValues(RegMarlinMacros, String.Empty).procResult)
                 {
-                    return vRet;
+                    return false;
                 }
 
                 vRegKey = Registry.CurrentUser.OpenSubKey(RegMarlinMacros);
                 if (vRegKey == null)
                 {
-                    return vRet;
+                    return false;
                 }
             }
 
@@ -380,13 +378,13 @@ namespace IXVEVO.Valvara.Background.MarlinsMacro.WorkItems
             {
                 if (!ProcRegistryValues(RegMarlinMacroProfile, String.Empty).procResult)
                 {
-                    return vRet;
+                    return false;
                 }
 
                 vRegKey = Registry.CurrentUser.OpenSubKey(RegMarlinMacroProfile);
                 if (vRegKey == null)
                 {
-                    return vRet;
+                    return false;
                 }
 
                 // New User.Set "EmptyKeyCode"
@@ -398,8 +396,7 @@ namespace IXVEVO.Valvara.Background.MarlinsMacro.WorkItems
             this.LogInfo($"MarlinsMacro Initialize done");
             SetMacroData();
 
-            vRet = true;
-            return vRet;
+            return true;
         }
 
         public void SetMacroData()
