@@ -498,7 +498,7 @@ namespace IXVEVO.Valvara.Background.MarlinsMacro.WorkItems
             }
 
             this.LogInfo($"MarlinsMacro SetMacroData Profile");
-            vMarLinsBuffer[vBufferIndex] = 0x1;
+            vMarLinsBuffer[vBufferIndex] = MarlinsEmptyByte;
             ExcuteBIOSWmiCommandAsync(MacrokeyCmdMarlins, MacroProfileCmdTypeSetMarlins,
                 BIOSDataLength, vMarLinsBuffer, 0);
 
